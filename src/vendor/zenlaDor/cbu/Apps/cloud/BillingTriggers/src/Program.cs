@@ -22,7 +22,7 @@ namespace Dorrevio.Service.BillingTriggers
         public string BillingDate { get; set; } = null;
 
         [Option('c', "conf", Required = false, HelpText = "Configuration file " +
-            "path (default ~/.config/cbu/qbilling.yaml).")]
+            "path (default ~/.config/cbu/queuebilling.yaml).")]
         public string ConfigName { get; set; } = null;
 
         [Option('i', "interactive", Default = false, Required = false,

@@ -1,0 +1,9 @@
+namespace Dorrevio.Service.BillingTriggers
+{
+    public enum RunMode
+    {
+        Interactive,
+        DryRun,
+        Force
+    }
+}
