@@ -58,12 +58,12 @@ namespace Dorrevio.Net.Managers.BillingTriggers
                     rEmail.Subject = String.Format("BillingTriggers Service Summary ({0})", whereAmI);
                 }
 
-                foreach (string production in agentTotals.Keys)
+                foreach (string datacenter in agentTotals.Keys)
                 {
                     rEmail.Body +=
                         String.Format(
                             "{0}: {1} of {2} events successfully queued for billing.<br />",
-                            production, eventTotals[production], agentTotals[production]
+                            datacenter, eventTotals[datacenter], agentTotals[datacenter]
                         );
                 }
                 if (String.IsNullOrWhiteSpace(rEmail.Body))
