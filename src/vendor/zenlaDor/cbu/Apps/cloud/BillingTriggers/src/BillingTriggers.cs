@@ -40,8 +40,7 @@ namespace Dorrevio.Service.BillingTriggers
                 log.Debug($"Executing in mode: {mode}");
 
                 log.Info("Scanning configured agents");
-                List<MachineAgent> billable = null;
-                billable = DorrevioUtil.Retry(AgentManager.GetMachineAgentsWithConfigurations);
+                List<MachineAgent> billable = DorrevioUtil.Retry(AgentManager.GetMachineAgentsWithConfigurations);
                 log.Info($"Found {billable.Count} billable agents");
 
                 if (mode == RunMode.Interactive)

@@ -42,9 +42,7 @@ namespace Dorrevio.Net.Managers.BillingTriggers
                 int agentCount = agentTotals.Values.Sum();
                 int eventCount = eventTotals.Values.Sum();
 
-                string whereAmI = string.Empty;
-
-                whereAmI = YamlConfManager.GetScalarValue("appSetting", "WhereAmI");
+                string whereAmI = YamlConfManager.GetScalarValue("appSetting", "WhereAmI");
                 if (agentCount == 0 || eventCount == 0)
                 {
                     rEmail.Subject = String.Format("ALERT: BillingTriggers Did Not Run ({0})", whereAmI);

@@ -71,7 +71,7 @@ namespace Dorrevio.Service.BillingTriggers
                 Environment.Exit(1);
             }
 
-            _mConfigName = _opts.ConfigName ?? null;
+            _mConfigName = _opts.ConfigName;
             if (!String.IsNullOrEmpty(_mConfigName) && !File.Exists(_mConfigName))
             {
                 log.Fatal("No such file exists "+_mConfigName);
@@ -108,7 +108,6 @@ namespace Dorrevio.Service.BillingTriggers
                     $"Mode: {_mMode}"
                 );
             }
-            return;
         }
  
         private static void ParseError(IEnumerable<CommandLine.Error> _errs)
@@ -118,7 +117,7 @@ namespace Dorrevio.Service.BillingTriggers
 
         private static void ParseArguments(string[] _args)
         {
-            var parserResult = Parser.Default.ParseArguments<Options>(_args)
+            Parser.Default.ParseArguments<Options>(_args)
                 .WithParsed(ParseOptions)
                 .WithNotParsed(ParseError);
         }
