@@ -33,8 +33,6 @@ namespace Dorrevio.Service.BillingTriggers
         {
             using (ScopeLog Scope = new ScopeLog())
             {
-                Action<MachineAgent, BillingEventTriggers, DateTime?> handler = BillingManager.RaiseLicenseBillingEvent;
-
                 // Auth
                 DorrevioUtil.RetryOnException(() => { AuthenticateServiceUser(); });
                 log.Debug($"Executing in mode: {mode}");
@@ -83,7 +81,7 @@ namespace Dorrevio.Service.BillingTriggers
                     else
                     {
                         log.Info(progress+" "+what);
-                        handler(a, BillingEventTriggers.LicenseEnableCron, _billingDate);
+                        BillingManager.RaiseLicenseBillingEvent(a, BillingEventTriggers.LicenseEnableCron, _billingDate);
                     }
                     eventTotals[a.Datacenter]++;
                 }
