@@ -106,7 +106,7 @@ namespace Dorrevio.Service.BillingTriggers
 
         private void AuthenticateServiceUser()
         {
-            using (ScopeLog _Scope = new ScopeLog())
+            using (ScopeLog Scope = new ScopeLog())
             {
                 log.Debug("Authenticating BillingTriggers user...");
                 AppUserCredentials appUserCredentials =
