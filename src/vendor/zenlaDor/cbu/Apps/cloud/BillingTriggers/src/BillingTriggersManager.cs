@@ -18,7 +18,7 @@ namespace Dorrevio.Net.Managers.BillingTriggers
     public class BillingTriggersManager : IBillingTriggersManager
     {
         /// <summary>
-        /// Dispatchs a summary report of configured agents and the billing
+        /// Dispatches a summary report of configured agents and the billing
         /// events queued for them.
         /// </summary>
         /// <param name="agentTotals"> one or more key/value pairs.
